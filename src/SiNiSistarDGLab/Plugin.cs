@@ -214,6 +214,13 @@ public sealed class Plugin : BasePlugin
   if(!SiNiSistarCompatibility.BuildCompatibility.Validate(Paths.GameRootPath,out gameFingerprint,out buildProfile))
   {Log.LogError("Unsupported game/metadata pair. No game hooks were installed.");return;}
   Log.LogInfo("Verified build profile: "+buildProfile);
+  LoadVerified();
+ }
+ /// <summary>
+ /// Everything Load does once the build is verified: tests start here, behind the check.
+ /// </summary>
+ internal void LoadVerified()
+ {
   directory=Config.Bind("Bridge","Directory",Path.Combine(Paths.PluginPath,"SiNiSistarDGLab","telemetry"),"Local observer IPC directory. No device connection.").Value;
   Directory.CreateDirectory(directory);api=new Native();
   managerClass=api.Class("SiNiSistar2.Manager","ManagerList");enemyClass=api.Class("SiNiSistar2.Obj","EnemyObject");
