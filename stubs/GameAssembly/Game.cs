@@ -183,6 +183,13 @@ public static class Game
     public static nint Reactive(object value) => New("ReactiveProperty", ("latestValue", value));
     public static nint Holder(object value) => New("ValueHolder", ("value", value));
     public static nint Param(int max) => New("SiNiSistar2.Obj.Parameter", ("<CurrentProperty>k__BackingField", Reactive(max)), ("<MaxProperty>k__BackingField", Reactive(max)));
+    /// <summary>An enemy, set up and alive, with its EnemyDead.</summary>
+    public static nint Enemy(int hp)
+    {
+        var enemy = New("SiNiSistar2.Obj.EnemyObject", ("<IsSetupEnd>k__BackingField", true), ("<HP>k__BackingField", Param(hp)));
+        Set(enemy, "m_EnemyDead", New("SiNiSistar2.Obj.EnemyDead", ("<StateProp>k__BackingField", Reactive(0)), ("<EnemyObject>k__BackingField", enemy)));
+        return enemy;
+    }
     static nint Boxed(object? value) => value switch
     {
         null => 0, bool b => Box("System.Boolean", b ? 1 : 0), int i => Box("System.Int32", i),
