@@ -190,6 +190,37 @@ public static class Game
         Set(enemy, "m_EnemyDead", New("SiNiSistar2.Obj.EnemyDead", ("<StateProp>k__BackingField", Reactive(0)), ("<EnemyObject>k__BackingField", enemy)));
         return enemy;
     }
+    /// <summary>A Unity component with a name, active, and its transform under the parent's.</summary>
+    public static nint Component(string type, string name, nint parent = 0, params (string, object)[] values)
+    {
+        nint obj = New(type, values), transform = New("UnityEngine.Transform");
+        SetProperty(obj, "get_name", name); SetProperty(transform, "get_name", name); SetProperty(obj, "get_isActiveAndEnabled", true);
+        SetProperty(obj, "get_transform", transform); SetProperty(transform, "get_parent", properties.GetValueOrDefault((parent, "get_transform")));
+        return obj;
+    }
+    /// <summary>An animator whose layers are in the given states.</summary>
+    public static nint Animator(string name, nint parent, params nint[] states)
+    {
+        var animator = Component("UnityEngine.Animator", name, parent);
+        var controller = New("UnityEngine.RuntimeAnimatorController");
+        SetProperty(controller, "get_name", name + "Controller"); SetProperty(animator, "get_runtimeAnimatorController", controller);
+        SetProperty(animator, "get_layerCount", states.Length);
+        for (var layer = 0; layer < states.Length; layer++) SetProperty(animator, "GetCurrentAnimatorStateInfo:" + layer, states[layer]);
+        return animator;
+    }
+    /// <summary>A boxed AnimatorStateInfo for the state of that name in the layer.</summary>
+    public static nint State(string name, string layer = "Base Layer", float time = 0.5f, float length = 2f) => New("UnityEngine.AnimatorStateInfo",
+        ("m_Name", Hash(name)), ("m_FullPath", Hash(layer + "." + name)), ("m_Path", Hash(layer)), ("m_NormalizedTime", time), ("m_Length", length));
+    /// <summary>A take player as the game creates it: its Awake runs.</summary>
+    public static nint TakePlayer(string name, params nint[] takeData)
+    {
+        var player = Component("SiNiSistar2.Manager.Gallery.GaTakePlayer", name, 0, ("m_TakeDataArray", Array(takeData)));
+        Call(player, "Awake");
+        return player;
+    }
+    /// <summary>Destroys a take player as the game does: its OnDestroy runs.</summary>
+    public static void Destroy(nint obj) => Call(obj, "OnDestroy");
+    public static nint List(params nint[] items) => New("System.Collections.Generic.List`1", ("_items", Array(items)), ("_size", items.Length));
     static nint Boxed(object? value) => value switch
     {
         null => 0, bool b => Box("System.Boolean", b ? 1 : 0), int i => Box("System.Int32", i),

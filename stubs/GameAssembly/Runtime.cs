@@ -55,8 +55,6 @@ public static unsafe class Runtime
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate nint Export(nint a, nint b, nint c, nint d);
     static Export[]? exports;
 
-    /// <summary>GC handles still held, for a caller that checks what was released.</summary>
-    public static int LiveHandles => handles.Count;
     internal static nint Alloc(int size) { var p = Marshal.AllocHGlobal(size); Marshal.Copy(new byte[size], 0, p, size); return p; }
     internal static nint Intern(string text)
     {
@@ -120,7 +118,7 @@ public static unsafe class Runtime
         var values = method.Parameters.Select((type, i) =>
         {
             var arg = Marshal.ReadIntPtr(args, i * IntPtr.Size);
-            return type switch { "System.Boolean" => Marshal.ReadByte(arg), "System.Int32" or "SiNiSistar2.Obj.AbnormalType" => Marshal.ReadInt32(arg), _ => arg };
+            return type switch { "System.Boolean" => Marshal.ReadByte(arg), "System.Int32" => Marshal.ReadInt32(arg), _ => arg };
         }).ToArray();
         try { Marshal.WriteIntPtr(exception, 0); return method.Body(self, values); }
         catch (Exception) { Marshal.WriteIntPtr(exception, New(Class("System.Exception"))); return 0; }
@@ -172,7 +170,7 @@ public static unsafe class Runtime
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })] static nint Run3(nint self, nint a, nint b, nint c, nint m) => methods[m].Body(self, new[] { a, b, c });
 
     /// <summary>Calls a method as the game does: the function in its code cell, with the MethodInfo last.</summary>
-    public static nint CallCell(Method m, nint self, params nint[] a)
+    internal static nint CallCell(Method m, nint self, params nint[] a)
     {
         var slots = a.Append(m.Ptr).Concat(new nint[4]).ToArray();
         return ((delegate* unmanaged[Cdecl]<nint, nint, nint, nint, nint, nint>)Marshal.ReadIntPtr(m.Cell))(self, slots[0], slots[1], slots[2], slots[3]);
@@ -191,7 +189,7 @@ public static unsafe class Runtime
         Marshal.Copy(Encoding.Unicode.GetBytes(text), 0, obj + 20, 2 * text.Length);
         return obj;
     }
-    public static string Text(nint s) => s == 0 ? "" : Marshal.PtrToStringUni(s + 20, Marshal.ReadInt32(s, 16));
+    internal static string Text(nint s) => s == 0 ? "" : Marshal.PtrToStringUni(s + 20, Marshal.ReadInt32(s, 16));
     /// <summary>An array: element count at 24, 8-byte elements from 32.</summary>
     public static nint Array(params nint[] items)
     {
@@ -202,6 +200,6 @@ public static unsafe class Runtime
         return obj;
     }
     public static nint[] Items(nint array) => array == 0 ? System.Array.Empty<nint>() : Enumerable.Range(0, (int)Marshal.ReadInt64(array, 24)).Select(i => Marshal.ReadIntPtr(array, 32 + 8 * i)).ToArray();
-    public static Field Field(nint obj, string name) => ClassOf(obj).Chain().SelectMany(k => k.Fields).First(f => f.Name == name);
+    internal static Field Field(nint obj, string name) => ClassOf(obj).Chain().SelectMany(k => k.Fields).First(f => f.Name == name);
     internal static void SetStatic(string type, string name, nint value) => Class(type).Fields.First(f => f.Name == name).StaticValue = value;
 }

@@ -18,13 +18,23 @@ sealed class Session : IDisposable
         Plugin.LoadVerified();
     }
     internal static nint Get(params string[] path) => Game.Get(Game.Managers, path);
-    /// <summary>One game frame, past the plugin's 0.1 s sampling interval.</summary>
-    internal void Frame() { Thread.Sleep(110); Game.Call(Get("m_ObjectManager"), "Update"); }
-    internal JsonElement Latest() { Thread.Sleep(150); return JsonDocument.Parse(File.ReadAllText(Path.Combine(Telemetry, "latest.json"))).RootElement; }
+    int frames;
+    /// <summary>One game frame, past the plugin's 0.1 s sampling interval, so it takes a new sample.</summary>
+    internal void Frame() { Thread.Sleep(110); Game.Call(Get("m_ObjectManager"), "Update"); frames++; }
+    /// <summary>latest.json once the writer has written the last frame's sample.</summary>
+    internal JsonElement Latest()
+    {
+        for (var (path, wait) = (Path.Combine(Telemetry, "latest.json"), 0); wait < 100; wait++, Thread.Sleep(50))
+            if (File.Exists(path) && JsonDocument.Parse(File.ReadAllText(path)).RootElement is var latest && latest.GetProperty("sample_id").GetInt64() >= frames) return latest;
+        throw new TimeoutException("latest.json");
+    }
+    /// <summary>events.jsonl once the writer has drained the queue: whole lines, the same for 100 ms.</summary>
     internal List<JsonElement> Events(string? type = null)
     {
-        Thread.Sleep(150);
-        return File.ReadAllLines(Path.Combine(Telemetry, "events.jsonl")).Select(l => JsonDocument.Parse(l).RootElement)
+        string? last = null, text;
+        for (var (path, wait) = (Path.Combine(Telemetry, "events.jsonl"), 0); (text = File.Exists(path) ? File.ReadAllText(path) : null) is null || text != last || !text.EndsWith('\n'); last = text, Thread.Sleep(100))
+            if (++wait > 50) throw new TimeoutException("events.jsonl");
+        return text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonDocument.Parse(l).RootElement)
             .Where(e => type == null || e.GetProperty("event_type").GetString() == type).ToList();
     }
     public void Dispose() => Plugin.Unload();
