@@ -69,7 +69,6 @@ public static unsafe class Runtime
     /// </summary>
     internal static void Load()
     {
-        if (exports != null) return;
         Marshal.WriteIntPtr(assemblies, image);
         exports = new Export[]
         {
