@@ -12,7 +12,7 @@ public class HookTests
         var update = Runtime.Method(Runtime.Class("SiNiSistar2.Obj.ObjectManager"), "Update", 0);
         var gameCode = Marshal.ReadIntPtr(update.Cell);
         var session = new Session();
-        Assert.Equal(20, session.Events("hook_installed").Count);
+        Assert.Equal(20, session.Events("hook_installed").Select(e => e.GetProperty("hook").GetString()).Distinct().Count());
         var loaded = session.Events("observer_loaded").Single();
         Assert.Equal(20, loaded.GetProperty("hook_count").GetInt32());
         Assert.All(combat, k => Assert.True(loaded.GetProperty("combat_hooks").GetProperty(k).GetBoolean()));
