@@ -28,29 +28,24 @@ public class EnemyCombatTests
     {
         using var session = new Session();
         session.Frame();
-        var enemy = Game.Enemy(50);
+        nint enemy = Game.Enemy(50), untouched = Game.Enemy(50);
         Hit(enemy, 20); Hit(enemy, 40);
-        var hits = Of(session.Events("enemy_damage_callback"), enemy);
-        Assert.Equal(new[] { (50, 30, 20), (30, 0, 30) }, hits.Select(e => (e.GetProperty("before_hp").GetInt32(), e.GetProperty("remain_hp").GetInt32(), e.GetProperty("actual_damage").GetInt32())));
-        Assert.All(hits, e => Assert.True(e.GetProperty("source_is_player").GetBoolean()));
-        var death = Of(session.Events("enemy_death_callback"), enemy).Single();
-        Assert.Equal("active_damage", death.GetProperty("attribution").GetString());
-        Assert.Equal(hits[1].GetProperty("damage_id").GetInt64(), death.GetProperty("damage_id").GetInt64());
-
         // The game marks the death again later, outside any damage call.
         Game.Set(Game.Get(Dead(enemy), "<StateProp>k__BackingField"), "latestValue", 0);
         Game.Call(Dead(enemy), "DeathOfExistence", 0, 0);
-        Assert.Equal("same_life_fatal_damage", Of(session.Events("enemy_death_callback"), enemy)[1].GetProperty("attribution").GetString());
-
-        var untouched = Game.Enemy(50);
         Game.Call(Dead(untouched), "DiedButExists");
-        Assert.Equal("unconfirmed", Of(session.Events("enemy_death_callback"), untouched).Single().GetProperty("attribution").GetString());
-
         Game.Call(Dead(enemy), "ResumeAlive");
         session.Frame();
         Hit(enemy, 5);
-        hits = Of(session.Events("enemy_damage_callback"), enemy);
-        Assert.Equal(50, hits[2].GetProperty("before_hp").GetInt32());
+
+        var hits = Of(session.Events("enemy_damage_callback"), enemy);
+        Assert.Equal(new[] { (50, 30, 20), (30, 0, 30), (50, 45, 5) }, hits.Select(e => (e.GetProperty("before_hp").GetInt32(), e.GetProperty("remain_hp").GetInt32(), e.GetProperty("actual_damage").GetInt32())));
+        Assert.All(hits, e => Assert.True(e.GetProperty("source_is_player").GetBoolean()));
+        var deaths = Of(session.Events("enemy_death_callback"), enemy);
+        Assert.Equal(new[] { "active_damage", "same_life_fatal_damage" }, deaths.Select(e => e.GetProperty("attribution").GetString()));
+        Assert.All(deaths, e => Assert.Equal(hits[1].GetProperty("damage_id").GetInt64(), e.GetProperty("damage_id").GetInt64()));
+        Assert.Equal("unconfirmed", Of(session.Events("enemy_death_callback"), untouched).Single().GetProperty("attribution").GetString());
+        Assert.Equal(hits[0].GetProperty("enemy_life").GetInt64(), hits[1].GetProperty("enemy_life").GetInt64());
         Assert.NotEqual(hits[0].GetProperty("enemy_life").GetInt64(), hits[2].GetProperty("enemy_life").GetInt64());
     }
 
