@@ -31,7 +31,7 @@ public sealed class Plugin : BasePlugin
  readonly Dictionary<long,CgTakeRef> cgTakes=[]; int cgPathScene=-1;
  string directory="";Thread? writer;volatile bool stopping;Native api=null!;long serial,sample;
  readonly Dictionary<string,int> offsets=[];readonly JsonSerializerOptions json=new(){WriteIndented=false};
- double lastSample;nint managerClass,releaseClass,enemyClass,player,playerAbnormal;uint playerHandle,abnormalHandle;
+ double lastSample,latestAt;nint managerClass,releaseClass,enemyClass,player,playerAbnormal;uint playerHandle,abnormalHandle;
  volatile Dictionary<string,object?>? latest;int readFailures,flowScene=-1;
  nint eventManager,flowPlayer,labelPlayer,defeatPlayer;int flowRun,labelScene=-1,labelBudget;
  string lastLabel="",lastLabelType="";bool flowWasPlaying;double flowElapsed,lastFlowSample;
@@ -329,7 +329,7 @@ public sealed class Plugin : BasePlugin
  /// Combat hooks act only when a valid snapshot is less than 0.6 s old. Snapshots are taken at most
  /// every 0.1 s.
  /// </summary>
- bool CombatReady=>player!=0&&latest is not null&&latest.TryGetValue("valid",out var v)&&v is true&&Clock()-lastSample<.6;
+ bool CombatReady=>player!=0&&latest is not null&&latest.TryGetValue("valid",out var v)&&v is true&&Clock()-latestAt<.6;
  Dictionary<string,object?> CombatHooks()=>new(){["damage"]=installedHooks.Contains("DamageManager.UpdateDamageOne"),["death_exists"]=installedHooks.Contains("EnemyDead.DiedButExists"),
   ["death_remove"]=installedHooks.Contains("EnemyDead.DeathOfExistence"),["resume"]=installedHooks.Contains("EnemyDead.ResumeAlive")};
  Dictionary<string,object?> FlowHooks()=>new(){["request"]=installedHooks.Contains("EventManager.PlayEvent"),["stop"]=installedHooks.Contains("EventManager.StopEvent"),
@@ -519,7 +519,7 @@ public sealed class Plugin : BasePlugin
   try{data["cg_playback"]=ReadCgObservation(manager,ev,scene,data);}
   catch(Exception ex){data["cg_playback"]=new Dictionary<string,object?>{["available"]=false,["error"]=ex.Message};}
   // The reference is published last, so the writer only ever sees a complete snapshot.
-  latest=data;
+  latestAt=wall;latest=data;
  }
  void WriteLoop()
  {

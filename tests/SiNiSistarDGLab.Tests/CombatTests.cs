@@ -60,6 +60,11 @@ public class EnemyCombatTests
         Thread.Sleep(700);
         var late = Game.Enemy(50);
         Hit(late, 50);
+        // Samples keep coming, but each read fails before a new snapshot is published.
+        session.Frame();
+        Game.Set(Game.Managers, "m_PlayerStatusManager", Game.Holder(0));
+        for (int i = 0; i < 6; i++) session.Frame();
+        Hit(Game.Enemy(50), 50);
         Assert.DoesNotContain(session.Events(), e => e.GetProperty("event_type").GetString()!.StartsWith("enemy_"));
     }
 }
